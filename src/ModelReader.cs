@@ -12,7 +12,7 @@ internal sealed class StyleInfo
     public System.Drawing.Color Color { get; }
     public double Transparency { get; }   // 0=实心 1=透明
     public string Name { get; }           // Style 名
-    public StyleInfo(System.Drawing.Color color, double transparency, string name)
+    public StyleInfo(System.Drawing.Color color, double transparency = 0, string name = null)
     { Color = color; Transparency = transparency; Name = name; }
 
     public static System.Drawing.Color ColorFrom(double r, double g, double b)
