@@ -63,12 +63,15 @@ public class RuleTests
     [Fact]
     public void Curves_TrimmedArcsFollowTheAngleUnitAndSense()
     {
-        // a half circle of 500 from 0 to 180 degrees against the circle's sense (the lower half), closed by a line
+        // a half circle of 500 from 0 to 180 degrees against the circle's sense (the lower half), closed by
+        // a trimmed line whose parameter runs along its vector of 1000
         string Profile(string end) => "#20=IFCARBITRARYCLOSEDPROFILEDEF(.AREA.,$,#50);#50=IFCCOMPOSITECURVE((#51,#52),.F.);" +
             "#51=IFCCOMPOSITECURVESEGMENT(.CONTINUOUS.,.T.,#53);#52=IFCCOMPOSITECURVESEGMENT(.CONTINUOUS.,.T.,#54);" +
-            $"#53=IFCTRIMMEDCURVE(#55,(IFCPARAMETERVALUE(0.)),(IFCPARAMETERVALUE({end})),.F.,.PARAMETER.);" +
+            // Trim2's point disagrees with its parameter: the master representation says which counts
+            $"#53=IFCTRIMMEDCURVE(#55,(IFCPARAMETERVALUE(0.)),(#62,IFCPARAMETERVALUE({end})),.F.,.PARAMETER.);#62=IFCCARTESIANPOINT((0.,500.));" +
             "#55=IFCCIRCLE(#56,500.);#56=IFCAXIS2PLACEMENT2D(#57,$);#57=IFCCARTESIANPOINT((0.,0.));" +
-            "#54=IFCPOLYLINE((#58,#59));#58=IFCCARTESIANPOINT((-500.,0.));#59=IFCCARTESIANPOINT((500.,0.));";
+            "#54=IFCTRIMMEDCURVE(#58,(IFCPARAMETERVALUE(0.)),(IFCPARAMETERVALUE(1.)),.T.,.PARAMETER.);" +
+            "#58=IFCLINE(#59,#60);#59=IFCCARTESIANPOINT((-500.,0.));#60=IFCVECTOR(#61,1000.);#61=IFCDIRECTION((1.,0.));";
         var inDegrees = Import(Model(Extruded(Profile("180.")), angle: Degree)).Doc.Named("P");
         var inRadians = Import(Model(Extruded(Profile("3.14159265358979")))).Doc.Named("P");
         SameBox(B(-500, -500, 0, 500, 0, 1000), inDegrees.Box(), 1e-6);

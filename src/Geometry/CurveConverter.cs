@@ -114,8 +114,7 @@ internal static class CurveConverter
                 var dir = PlacementConverter.VectorOf(line.Dir.Orientation);
                 dir.Unitize();
                 dir = dir * (double)line.Dir.Magnitude;
-                Point3d At(double t) => new Point3d(origin.X + dir.X * t, origin.Y + dir.Y * t, origin.Z + dir.Z * t);
-                return new LineCurve(p1 ?? At(t1.Value), p2 ?? At(t2.Value));
+                return new LineCurve(p1 ?? origin + dir * t1.Value, p2 ?? origin + dir * t2.Value);
             }
             case IIfcCircle ci:
             {
