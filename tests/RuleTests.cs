@@ -85,7 +85,9 @@ public class RuleTests
         // line, arc through (500,1500), line back: a house-shaped outline with a round roof
         var indexed = "#20=IFCARBITRARYCLOSEDPROFILEDEF(.AREA.,$,#50);#50=IFCINDEXEDPOLYCURVE(#51,(IFCLINEINDEX((1,2,3)),IFCARCINDEX((3,4,5)),IFCLINEINDEX((5,1))),$);" +
                       "#51=IFCCARTESIANPOINTLIST2D(((0.,0.),(1000.,0.),(1000.,1000.),(500.,1500.),(0.,1000.)));";
-        SameBox(B(0, 0, 0, 1000, 1500, 1000), Import(Model(Extruded(indexed))).Doc.Named("P").Box(), 1e-6);
+        var house = Import(Model(Extruded(indexed))).Doc.Named("P");
+        SameBox(B(0, 0, 0, 1000, 1500, 1000), house.Box(), 1e-6);
+        Assert.True(((Brep)house.Geometry).IsSolid);
         // the second segment runs against its polyline
         var composite = "#20=IFCARBITRARYCLOSEDPROFILEDEF(.AREA.,$,#50);#50=IFCCOMPOSITECURVE((#51,#52),.F.);" +
                         "#51=IFCCOMPOSITECURVESEGMENT(.CONTINUOUS.,.T.,#53);#52=IFCCOMPOSITECURVESEGMENT(.CONTINUOUS.,.F.,#54);" +
