@@ -1,7 +1,6 @@
 // Stand-in for Rhino (RhinoCommon), which can't run here: object attributes, layers, materials,
 // document objects and block definitions. Nothing curved here.
 using System;
-using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Drawing;
 using Rhino.DocObjects.Tables;
@@ -17,7 +16,6 @@ public enum ObjectLinetypeSource { LinetypeFromLayer = 0, LinetypeFromObject = 1
 public class ObjectAttributes
 {
     NameValueCollection strings = new();
-    List<int> groups = new();
     public string Name { get; set; }
     public ObjectColorSource ColorSource { get; set; }
     public Color ObjectColor { get; set; } = Color.Black;
@@ -33,13 +31,12 @@ public class ObjectAttributes
     }
     public string GetUserString(string key) => strings[key];
     public NameValueCollection GetUserStrings() => new(strings);
-    public void AddToGroup(int groupIndex) { if (!groups.Contains(groupIndex)) groups.Add(groupIndex); }
-    public int[] GetGroupList() => groups.Count == 0 ? null : groups.ToArray();
+    // groups only matter to picking in Rhino's views, which a headless document has not
+    public void AddToGroup(int groupIndex) { }
     public ObjectAttributes Duplicate()
     {
         var a = (ObjectAttributes)MemberwiseClone();
         a.strings = new(strings);
-        a.groups = new(groups);
         return a;
     }
 }
@@ -47,21 +44,18 @@ public class ObjectAttributes
 public class Layer
 {
     LayerTable table;
-    bool persistentVisibility = true;
     public string Name { get; set; }
     public Guid ParentLayerId { get; set; }
     public Color Color { get; set; } = Color.Black;
     public Guid Id { get; set; }
-    public int Index { get; private set; } = -1;
     public bool IsVisible { get; set; } = true;
     public string FullPath => table?.FindId(ParentLayerId) is { } p ? p.FullPath + "::" + Name : Name;
-    public void SetPersistentVisibility(bool persistentVisibility) => this.persistentVisibility = persistentVisibility;
-    public bool GetPersistentVisibility() => persistentVisibility;
-    internal Layer Copy(LayerTable t, int index)
+    // what a hidden layer keeps when its parent is turned on; nothing turns layers on here
+    public void SetPersistentVisibility(bool persistentVisibility) { }
+    internal Layer Copy(LayerTable t)
     {
         var c = (Layer)MemberwiseClone();
         c.table = t;
-        c.Index = index;
         if (Id == Guid.Empty || t.FindId(Id) != null) c.Id = Guid.NewGuid();
         return c;
     }
@@ -88,9 +82,8 @@ public class RhinoObject
 public class InstanceDefinition
 {
     readonly RhinoObject[] objects;
-    internal InstanceDefinition(string name, int index, RhinoObject[] objects) { Name = name; Index = index; this.objects = objects; }
+    internal InstanceDefinition(string name, RhinoObject[] objects) { Name = name; this.objects = objects; }
     public string Name { get; }
     public Guid Id { get; } = Guid.NewGuid();
-    public int Index { get; }
     public RhinoObject[] GetObjects() => (RhinoObject[])objects.Clone();
 }

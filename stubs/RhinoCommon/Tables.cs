@@ -24,7 +24,7 @@ public sealed class LayerTable : IEnumerable<Layer>
     public int Add(Layer layer)
     {
         if (!Layer.ValidName(layer.Name) || l.Any(x => x.ParentLayerId == layer.ParentLayerId && x.Name.Equals(layer.Name, StringComparison.OrdinalIgnoreCase))) return -1;
-        l.Add(layer.Copy(this, l.Count));
+        l.Add(layer.Copy(this));
         return l.Count - 1;
     }
     public IEnumerator<Layer> GetEnumerator() => l.GetEnumerator();
@@ -75,7 +75,7 @@ public sealed class InstanceDefinitionTable : IEnumerable<InstanceDefinition>
             c.Translate(Point3d.Origin - basePoint);
             return new RhinoObject(c, (i < a.Count ? a[i]?.Duplicate() : null) ?? new());
         }).ToArray();
-        l.Add(new InstanceDefinition(name, l.Count, objects));
+        l.Add(new InstanceDefinition(name, objects));
         return l.Count - 1;
     }
     public InstanceDefinition Find(string instanceDefinitionName) => l.FirstOrDefault(d => d.Name.Equals(instanceDefinitionName, StringComparison.OrdinalIgnoreCase));

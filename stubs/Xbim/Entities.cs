@@ -406,7 +406,6 @@ class IdxPolyCurve : Entity, IIfcIndexedPolyCurve
 class CompCurve : Entity, IIfcCompositeCurve { public IEnumerable<IIfcCompositeCurveSegment> Segments => L<IIfcCompositeCurveSegment>(0); }
 class CompSegment : Entity, IIfcCompositeCurveSegment
 {
-    public IfcTransitionCode Transition => En<IfcTransitionCode>(0);
     public IfcBoolean SameSense => B(1);
     public IIfcCurve ParentCurve => E<IIfcCurve>(2);
 }

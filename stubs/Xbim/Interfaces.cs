@@ -6,7 +6,6 @@ using Xbim.Ifc4.MeasureResource;
 namespace Xbim.Ifc4.Interfaces;
 
 public enum IfcBooleanOperator { UNION, INTERSECTION, DIFFERENCE }
-public enum IfcTransitionCode { DISCONTINUOUS, CONTINUOUS, CONTSAMEGRADIENT, CONTSAMEGRADIENTSAMECURVATURE }
 public enum IfcTrimmingPreference { CARTESIAN, PARAMETER, UNSPECIFIED }
 
 // Selects: markers only.
@@ -145,7 +144,7 @@ public interface IIfcBoundedCurve : IIfcCurve { }
 public interface IIfcPolyline : IIfcBoundedCurve { IReadOnlyList<IIfcCartesianPoint> Points { get; } }
 public interface IIfcIndexedPolyCurve : IIfcBoundedCurve { IIfcCartesianPointList Points { get; } IEnumerable<IIfcSegmentIndexSelect> Segments { get; } }
 public interface IIfcCompositeCurve : IIfcBoundedCurve { IEnumerable<IIfcCompositeCurveSegment> Segments { get; } }
-public interface IIfcCompositeCurveSegment : IIfcGeometricRepresentationItem { IfcTransitionCode Transition { get; } IfcBoolean SameSense { get; } IIfcCurve ParentCurve { get; } }
+public interface IIfcCompositeCurveSegment : IIfcGeometricRepresentationItem { IfcBoolean SameSense { get; } IIfcCurve ParentCurve { get; } }
 public interface IIfcTrimmedCurve : IIfcBoundedCurve { IIfcCurve BasisCurve { get; } IEnumerable<IIfcTrimmingSelect> Trim1 { get; } IEnumerable<IIfcTrimmingSelect> Trim2 { get; } IfcBoolean SenseAgreement { get; } IfcTrimmingPreference MasterRepresentation { get; } }
 public interface IIfcConic : IIfcCurve { IIfcAxis2Placement Position { get; } }
 public interface IIfcCircle : IIfcConic { double Radius { get; } }
