@@ -49,13 +49,17 @@ internal sealed class ModelReader : IDisposable
     public static ModelReader Open(string path)
     {
         var r = new ModelReader { Store = IfcStore.Open(path) };
-        r.ReadHeader();
-        r.ReadUnits();
-        r.BuildIndex();
-        // Products are listed after the index is built. Indexing itself does not depend on this
-        // list.
-        r.Products = r.Store.Instances.OfType<IIfcProduct>().ToList();
-        return r;
+        try
+        {
+            r.ReadHeader();
+            r.ReadUnits();
+            r.BuildIndex();
+            // Products are listed after the index is built. Indexing itself does not depend on this
+            // list.
+            r.Products = r.Store.Instances.OfType<IIfcProduct>().ToList();
+            return r;
+        }
+        catch { r.Dispose(); throw; }   // no reader reaches the caller, so the store is released here
     }
 
     private void ReadHeader()

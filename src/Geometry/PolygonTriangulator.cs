@@ -83,8 +83,9 @@ internal static class PolygonTriangulator
         var result = new List<(int, int, int)>(count - 2);
         if (convex)
         {
-            // A convex ring of n vertices fans into n - 2 triangles from orig[0].
-            for (int i = 1; i < count - 1; i++) result.Add((orig[0], orig[i], orig[i + 1]));
+            // A convex ring of n vertices fans into n - 2 triangles from orig[0], less the flat ones
+            // at a collinear corner beside it.
+            for (int i = 1; i < count - 1; i++) if (cross2(0, i, i + 1) > eps) result.Add((orig[0], orig[i], orig[i + 1]));
             return result;
         }
 
@@ -124,8 +125,9 @@ internal static class PolygonTriangulator
             }
             else if (cross > -eps)
             {
-                // collinear or ~zero-area corner: clip it as well so the ring keeps shrinking
-                isEar = emit = true;
+                // collinear or ~zero-area corner: drop the vertex without a triangle so the ring
+                // keeps shrinking
+                isEar = true;
             }
             if (isEar)
             {
