@@ -59,7 +59,7 @@ public class Brep : GeometryBase
     public BrepLoopList Loops => new(this);
     // faces non-degenerate, finite
     public override bool IsValid => F.Count > 0 && F.All(f => f.L.All(l => l.Count >= 3 && l.All(p => p.IsValid))
-        && Topo.Newell(f.L[0]).Length > 1e-12 * f.GetBoundingBox(false).Diagonal * f.GetBoundingBox(false).Diagonal);
+        && f.GetBoundingBox(false).Diagonal is var d && Topo.Newell(f.L[0]).Length > 1e-12 * (d * d));
     public bool IsSolid => Topo.Closed(Topo.Edges(F, new Welder(Topo.Tiny(Lists.SelectMany(l => l)))));
     public BrepSolidOrientation SolidOrientation =>
         !IsSolid ? BrepSolidOrientation.None : Topo.Volume(F) > 0 ? BrepSolidOrientation.Outward : BrepSolidOrientation.Inward;
