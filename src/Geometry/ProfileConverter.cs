@@ -144,9 +144,9 @@ namespace RhinoIfcLoader.Geometry
                     return true;
                 }
 
-                case IIfcCShapeProfileDef ccah:
+                case IIfcCShapeProfileDef cs:
                 {
-                    double d = (double)ccah.Depth, w = (double)ccah.Width, tc = (double)ccah.WallThickness, gr = (double)ccah.Girth;
+                    double d = (double)cs.Depth, w = (double)cs.Width, tc = (double)cs.WallThickness, gr = (double)cs.Girth;
                     outer = PolyProfile(new[]
                     {
                         (-w / 2, -d / 2), (w / 2, -d / 2), (w / 2, -d / 2 + gr), (w / 2 - tc, -d / 2 + gr),
@@ -164,28 +164,28 @@ namespace RhinoIfcLoader.Geometry
         }
 
         /// <summary>Close an N-vertex polygon and transform it.</summary>
-        private static Curve PolyProfile((double x, double y)[] pts, Transform xf2)
+        private static Curve PolyProfile((double x, double y)[] pts, Transform xf)
         {
             var list = new List<Point3d>(pts.Length + 1);
             foreach (var p in pts) list.Add(new Point3d(p.x, p.y, 0));
             list.Add(list[0]);
             var c = new PolylineCurve(list);
-            c.Transform(xf2);
+            c.Transform(xf);
             return c;
         }
 
-        private static Curve RectCurve(double hx, double hy, Transform xf2)
+        private static Curve RectCurve(double hx, double hy, Transform xf)
         {
             var rect = new Rectangle3d(Plane.WorldXY, new Interval(-hx, hx), new Interval(-hy, hy));
             var c = rect.ToNurbsCurve();
-            c.Transform(xf2);
+            c.Transform(xf);
             return c;
         }
 
-        private static Curve CircleCurve(double radius, Transform xf2)
+        private static Curve CircleCurve(double radius, Transform xf)
         {
             var c = new Circle(Plane.WorldXY, radius).ToNurbsCurve();
-            c.Transform(xf2);
+            c.Transform(xf);
             return c;
         }
     }
