@@ -133,7 +133,7 @@ namespace RhinoIfcLoader
             if (rm != null) { _doc.RenderMaterials.Add(rm); Summary.RenderMaterials++; }
             // A null result is cached as well, so a style the host rejects is tried only once, not
             // once per item.
-            _renderMaterialOf[key] = rm;       // null is cached too: rejected once, not per item
+            _renderMaterialOf[key] = rm;
             return rm;
         }
 

@@ -155,7 +155,7 @@ internal sealed class GeometryConverter
 
         // One difference call with all cutters together, so a host with ten openings costs one
         // pass, not ten.
-        Brep[] results = Brep.CreateBooleanDifference((IEnumerable<Brep>)geo.Breps, cutter, _ctx.Tol);
+        Brep[] results = Brep.CreateBooleanDifference(geo.Breps, cutter, _ctx.Tol);
         // Any null or invalid piece discards the whole result; a partial cut is never kept.
         if (results == null || results.Length == 0 || results.Any(b => b == null || !b.IsValid))
         {

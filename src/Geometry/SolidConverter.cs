@@ -309,7 +309,7 @@ internal static class SolidConverter
 
             // The bound flagged as the outer bound is used, otherwise the first bound. The
             // remaining bounds are treated as holes.
-            var outerBound = (bounds.OfType<IIfcFaceOuterBound>().FirstOrDefault() ?? (IIfcFaceBound)bounds[0]);
+            var outerBound = bounds.OfType<IIfcFaceOuterBound>().FirstOrDefault() ?? bounds[0];
             var outer = LoopPoints(outerBound);
             if (outer == null || outer.Count < 3) continue;
 
@@ -337,8 +337,7 @@ internal static class SolidConverter
             var parts = new List<Brep>();
             if (!AddFaceSetPieces(parts, cfs, ctx) || parts.Count == 0) return null;
 
-            Brep[] joined;
-            joined = Brep.JoinBreps(parts, ctx.JoinTol);
+            Brep[] joined = Brep.JoinBreps(parts, ctx.JoinTol);
             // A boolean operand must join into exactly one valid closed brep; anything else sends
             // the caller to the mesh fallback.
             if (joined == null || joined.Length != 1) return null;
@@ -363,8 +362,7 @@ internal static class SolidConverter
             var parts = new List<Brep>();
             if (!AddFaceSetPieces(parts, cfs, ctx) || parts.Count == 0) return null;
 
-            Brep[] joined;
-            joined = Brep.JoinBreps(parts, ctx.JoinTol);
+            Brep[] joined = Brep.JoinBreps(parts, ctx.JoinTol);
             // Unlike the single-brep variant, several joined pieces are accepted, and each becomes
             // its own brep.
             if (joined == null || joined.Length == 0) return null;
@@ -422,8 +420,7 @@ internal static class SolidConverter
                 if (!AddFaceSetPieces(parts, shell, ctx)) return null;
             if (parts.Count == 0) return null;
 
-            Brep[] joined;
-            joined = Brep.JoinBreps(parts, ctx.JoinTol);
+            Brep[] joined = Brep.JoinBreps(parts, ctx.JoinTol);
             if (joined == null || joined.Length == 0) return null;
 
             var list = new List<Brep>(joined.Length);
@@ -480,9 +477,8 @@ internal static class SolidConverter
             curves.Add(new PolylineCurve(pl));
         }
 
-        Brep[] capped;
         // Capping the naked loops together lets the inner loops become holes in the outer one.
-        capped = Brep.CreatePlanarBreps(curves, ctx.JoinTol);
+        Brep[] capped = Brep.CreatePlanarBreps(curves, ctx.JoinTol);
         if (capped == null || capped.Length == 0) return null;
 
         var list = new List<Brep>(capped.Length);
@@ -529,8 +525,7 @@ internal static class SolidConverter
                     if (h.Count >= 3) curves.Add(ClosedPolylineOf(h));
                 }
 
-            Brep[] capped;
-            capped = Brep.CreatePlanarBreps(curves, ctx.JoinTol);
+            Brep[] capped = Brep.CreatePlanarBreps(curves, ctx.JoinTol);
             // Exactly one planar brep is required. Several pieces mean the loops did not form one
             // face with holes.
             if (capped == null || capped.Length != 1) return false;
@@ -611,7 +606,7 @@ internal static class SolidConverter
             var t = Vector3d.CrossProduct(pts[(i + 1) % 4] - pts[i], pts[(i + 2) % 4] - pts[(i + 1) % 4]);
             // Every corner's turn must point the same way as the first corner's normal; a zero
             // product, from collinear corners, counts as not convex.
-            if (t * n <= 0) return false; // collinear corners count as not convex
+            if (t * n <= 0) return false;
         }
         return true;
     }
@@ -711,7 +706,7 @@ internal static class SolidConverter
             var bounds = face.Bounds;
             if (bounds.Count == 0) continue;
 
-            var outerBound = (bounds.OfType<IIfcFaceOuterBound>().FirstOrDefault() ?? (IIfcFaceBound)bounds[0]);
+            var outerBound = bounds.OfType<IIfcFaceOuterBound>().FirstOrDefault() ?? bounds[0];
             var outer = LoopPoints(outerBound);
             if (outer == null || outer.Count < 3) continue;
 
@@ -903,7 +898,7 @@ internal static class SolidConverter
                 return clipped;
             // Union or intersection with a half space is not built; the first operand is returned
             // unchanged.
-            case IIfcHalfSpaceSolid hsOther:
+            case IIfcHalfSpaceSolid _:
                 ctx.Skip($"Unsupported Boolean operator (HalfSpace): {br.Operator}");
                 partial = true;
                 return first;
