@@ -12,7 +12,7 @@ using RhinoIfcLoader.Geometry;
 namespace RhinoIfcLoader
 {
     /// <summary>
-    /// The start: Rhino loads this class and hands it every .ifc file chosen in File &gt; Import.
+    /// Rhino loads this class and hands it every .ifc file chosen in File &gt; Import.
     /// </summary>
     public class IfcImportPlugIn : FileImportPlugIn
     {

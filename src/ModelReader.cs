@@ -121,7 +121,7 @@ internal sealed class ModelReader : IDisposable
             foreach (var o in rel.RelatedObjects)
                 _typeOf[o.EntityLabel] = rel.RelatingType;
 
-        // P2：外观。三条链：显式样式 / 材料→样式(定义级 RMD) / 材料名(实例级)。
+        // 外观。三条链：显式样式 / 材料→样式(定义级 RMD) / 材料名(实例级)。
         foreach (var s in Store.Instances.OfType<IIfcStyledItem>())
             if (s.Item != null)
             {
@@ -210,7 +210,7 @@ internal sealed class ModelReader : IDisposable
                 if (IsCommon(ps)) yield return ps;
     }
 
-    /// <summary> P2：样式链。 </summary>
+    /// <summary> 样式链。 </summary>
     private static StyleInfo? ResolveSurfaceStyle(IIfcStyledItem si)
     {
         foreach (var sel in si.Styles)

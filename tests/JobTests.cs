@@ -10,7 +10,7 @@ namespace RhinoIfcLoader.Tests;
 public class JobTests
 {
     [Fact]
-    public void J1_ImportWritesEveryProductReportsAndZooms()
+    public void ImportWritesEveryProductReportsAndZooms()
     {
         var (doc, output) = Sample;
         Assert.Contains("[IFC] Done: 23 objects (full 23 / partial 0 / failed 0)", output);
@@ -25,7 +25,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J2_ModelUnitsAreScaledIntoDocumentUnits()
+    public void ModelUnitsAreScaledIntoDocumentUnits()
     {
         // 1 x 0.2 x 3 m in a metre model, 1 x 1 x 1 ft cube in a foot model, both into a mm document
         var wall = "#20=IFCRECTANGLEPROFILEDEF(.AREA.,$,$,1.,0.2);#21=IFCEXTRUDEDAREASOLID(#20,#3,#2,3.);" + Product(30, "IFCWALL", "W", "#21");
@@ -37,7 +37,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J3_LayersByStoreyAndClassAndUserText()
+    public void LayersByStoreyAndClassAndUserText()
     {
         var doc = Sample.Doc;
         var wall = doc.Named("Wall A").Attributes;
@@ -63,7 +63,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_ProfileExtrusionsAreClosedBrepsOfTheirOutline()
+    public void ProfileExtrusionsAreClosedBrepsOfTheirOutline()
     {
         var doc = Sample.Doc;
         foreach (var name in new[] { "Column C1", "Member L", "Member U", "Member T", "Member Z (oblique)", "Member C", "Member RHS", "Member CHS", "Floor slab" })
@@ -80,7 +80,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J5_FacetedBrepsSurfaceModelsAndBoundedPlanesBecomeBreps()
+    public void FacetedBrepsSurfaceModelsAndBoundedPlanesBecomeBreps()
     {
         var doc = Sample.Doc;
         var chair = doc.InstanceDefinitions.Single().GetObjects().Single().Geometry as Brep;
@@ -94,7 +94,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J6_TessellatedFaceSetsBecomeMeshes()
+    public void TessellatedFaceSetsBecomeMeshes()
     {
         var doc = Sample.Doc;
         var pyramid = (Mesh)doc.Named("Sculpture").Geometry;
@@ -107,7 +107,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_BooleanResultsAndHalfSpaceClips()
+    public void BooleanResultsAndHalfSpaceClips()
     {
         var doc = Sample.Doc;
         // wall B is cut down to 2400 over y 2000..4000 only: an L-shaped solid of 8 faces
@@ -123,7 +123,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J8_OpeningsAreCutFromTheirHosts()
+    public void OpeningsAreCutFromTheirHosts()
     {
         var doc = Sample.Doc;
         var wall = (Brep)doc.Named("Wall A").Geometry;
@@ -133,7 +133,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J9_SharedMappedItemsBecomeOneBlock()
+    public void SharedMappedItemsBecomeOneBlock()
     {
         var doc = Sample.Doc;
         var def = doc.InstanceDefinitions.Single();
@@ -152,7 +152,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_StylesGiveColoursAndRenderMaterials()
+    public void StylesGiveColoursAndRenderMaterials()
     {
         var doc = Sample.Doc;
         var window = doc.Named("Window 1").Attributes;
